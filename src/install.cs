@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
+using System.Xml.Serialization;
 
 namespace ZenmeTix {
  internal sealed class Transaction:IDisposable{
@@ -37,5 +38,19 @@ namespace ZenmeTix {
  internal static class PayloadHashes{
   public const string Word="96f566b39e510ccc8b34b4b5649a4cd802e6ff6fed119cf5ba142239aed6d192";
   public const string Excel="140d6f0ae3a3e0757a91415df10877320d44c4784624e872a098fa1673181c96";
+ }
+ internal static class Program{
+  private const string Options=@"Software\Microsoft\Office\16.0\Excel\Options";
+  [STAThread] private static int Main(){try{Install(Plan());MessageBox.Show("ZenmeTix is installed for Word and Excel.","ZenmeTix");return 0;}catch(Exception e){MessageBox.Show(e.Message,"ZenmeTix",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}}
+  private static string AppData(params string[] parts){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),Path.Combine(parts));}
+  internal static OfficePlan Plan(){OfficePlan p=new OfficePlan{WordPath=AppData("Microsoft","Word","STARTUP","ZenmeTix.dotm"),ExcelPath=AppData("Microsoft","AddIns","ZenmeTix.xlam")};using(RegistryKey k=Registry.CurrentUser.OpenSubKey(Options))if(k!=null)p.OldExcel.AddRange(k.GetValueNames().Where(n=>n.StartsWith("OPEN")&&n.Skip(4).All(char.IsDigit)&&SamePath((k.GetValue(n)+"").Trim('"'),p.ExcelPath)));return p;}
+  /// <summary>
+  /// The registry is changed before Commit and is not rolled back.
+  /// </summary>
+  internal static void Install(OfficePlan plan){OfficeState s=new OfficeState();using(Transaction t=new Transaction(AppData("ZenmeTix"))){foreach(string kind in new[]{"Word","Excel"}){bool word=kind=="Word";byte[] payload=Payload(word?"ZenmeTix.dotm":"ZenmeTix.xlam");AddonRecord r=new AddonRecord{Kind=kind,Target=word?plan.WordPath:plan.ExcelPath,InstalledHash=Hash(payload)};if(File.Exists(r.Target)){byte[] old=File.ReadAllBytes(r.Target);r.OriginalHash=Hash(old);if(r.OriginalHash!=r.InstalledHash)t.Write(r.Backup=AppData("ZenmeTix",kind+".backup"),old);}t.Write(r.Target,payload);s.Files.Add(r);}using(RegistryKey k=Registry.CurrentUser.CreateSubKey(Options)){foreach(string n in plan.OldExcel)k.DeleteValue(n,false);string name="OPEN";for(int i=1;k.GetValue(name)!=null;i++)name="OPEN"+i;k.SetValue(name,"\""+plan.ExcelPath+"\"");s.ExcelRegistrations.Add(name);}MemoryStream m=new MemoryStream();new XmlSerializer(typeof(OfficeState)).Serialize(m,s);t.Write(AppData("ZenmeTix","state.xml"),m.ToArray());t.Commit();}}
+  private static byte[] Payload(string name){using(Stream s=typeof(Program).Assembly.GetManifestResourceStream(name)){MemoryStream m=new MemoryStream();s.CopyTo(m);return m.ToArray();}}
+  private static string Hash(byte[] bytes){using(SHA256 h=SHA256.Create())return string.Concat(h.ComputeHash(bytes).Select(b=>b.ToString("x2")));}
+  internal static void SafePath(string path){for(string p=Path.IsPathRooted(path)?path:"";p!=null;p=Path.GetDirectoryName(p))if(p==""||(File.Exists(p)||Directory.Exists(p))&&File.GetAttributes(p).HasFlag(FileAttributes.ReparsePoint))throw new IOException("Unsafe path: "+path);}
+  internal static bool SamePath(string a,string b){return string.Equals(Path.GetFullPath(a),Path.GetFullPath(b),StringComparison.OrdinalIgnoreCase);}
  }
 }
