@@ -40,7 +40,7 @@ namespace ZenmeTix {
   public const string Excel="140d6f0ae3a3e0757a91415df10877320d44c4784624e872a098fa1673181c96";
  }
  internal static class Program{
-  private const string Options=@"Software\Microsoft\Office\16.0\Excel\Options";
+  internal const string Options=@"Software\Microsoft\Office\16.0\Excel\Options";
   [STAThread] private static int Main(){try{Install(Plan());MessageBox.Show("ZenmeTix is installed for Word and Excel.","ZenmeTix");return 0;}catch(Exception e){MessageBox.Show(e.Message,"ZenmeTix",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}}
   private static string AppData(params string[] parts){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),Path.Combine(parts));}
   internal static OfficePlan Plan(){OfficePlan p=new OfficePlan{WordPath=AppData("Microsoft","Word","STARTUP","ZenmeTix.dotm"),ExcelPath=AppData("Microsoft","AddIns","ZenmeTix.xlam")};using(RegistryKey k=Registry.CurrentUser.OpenSubKey(Options))if(k!=null)p.OldExcel.AddRange(k.GetValueNames().Where(n=>n.StartsWith("OPEN")&&n.Skip(4).All(char.IsDigit)&&SamePath((k.GetValue(n)+"").Trim('"'),p.ExcelPath)));return p;}
